@@ -36,9 +36,6 @@ namespace QuaviNia.XTime.Common.Helper
         /// <returns>将excel的table返回</returns>
         public static DataTable WorksheetToTable(string fullFielPath, string sheetName = null)
         {
-            // EPPlus needs a licence context before a package is opened. It is static, and it is
-            // assigned on every call.
-            ExcelPackage.LicenseContext = LicenseContext.Commercial;
             //获取excel的路径
             FileInfo excelInfo = new FileInfo(fullFielPath);
             //获取excel中的workbook工作簿
@@ -65,7 +62,6 @@ namespace QuaviNia.XTime.Common.Helper
         /// <returns>将excel的table返回</returns>
         public static DataTable WorksheetToTableV2(string fullFielPath, int sheetIndex)
         {
-            ExcelPackage.LicenseContext = LicenseContext.Commercial;
             //获取excel的路径
             FileInfo excelInfo = new FileInfo(fullFielPath);
             //获取excel中的workbook工作簿
@@ -701,8 +697,6 @@ namespace QuaviNia.XTime.Common.Helper
         /// <returns></returns>
         public static byte[] Export<T>(IList<T> dtSource, ExportColumnCollective columns, string title, bool showTitle = true)
         {
-            ExcelPackage.LicenseContext = LicenseContext.Commercial;
-
             using (ExcelPackage pck = new ExcelPackage())
             {
                 ExcelWorksheet ws = pck.Workbook.Worksheets.Add(title);
@@ -847,8 +841,6 @@ namespace QuaviNia.XTime.Common.Helper
         /// <returns></returns>
         public static byte[] ExportV2<T>(IList<T> dtSource1, IList<T> dtSource2, ExportColumnCollective columns1, ExportColumnCollective columns2, string title, bool showTitle = true)
         {
-            ExcelPackage.LicenseContext = LicenseContext.Commercial;
-
             using (ExcelPackage pck = new ExcelPackage())
             {
                 ExcelWorksheet ws = pck.Workbook.Worksheets.Add(title);
@@ -1029,8 +1021,6 @@ namespace QuaviNia.XTime.Common.Helper
         /// <returns></returns>
         public static byte[] Export(List<ExpandoObject> dtSource, ExportColumnCollective columns, string title, bool showTitle = true)
         {
-            ExcelPackage.LicenseContext = LicenseContext.Commercial;
-
             using (ExcelPackage pck = new ExcelPackage())
             {
                 ExcelWorksheet ws = pck.Workbook.Worksheets.Add(title);
