@@ -31,12 +31,12 @@ namespace QuaviNia.XTime.Common.Helper
                 int month = toCalendar.Get(Sharpen.CalendarEnum.Month) + 1 - (fromCalendar.Get(Sharpen.CalendarEnum.Month) + 1);
                 int year = toCalendar.Get(Sharpen.CalendarEnum.Year) - fromCalendar.Get(Sharpen.CalendarEnum.Year);
 
-                // A negative day difference borrows one month. The day count adds the month length
-                // that toCalendar reports as the maximum day of the month.
+                // A negative day difference borrows one month. toCalendar moves back one month, so
+                // the day count adds the length of the month before the end date's month.
                 if (day < 0)
                 {
                     month--;
-                    toCalendar.Set(Sharpen.CalendarEnum.Month, -1);
+                    toCalendar.Set(Sharpen.CalendarEnum.Month, toCalendar.Get(Sharpen.CalendarEnum.Month) - 1);
                     day += toCalendar.GetMaximum(Sharpen.CalendarEnum.DayOfMonth);
                 }
 
@@ -146,6 +146,7 @@ namespace QuaviNia.XTime.Common.Helper
         {
             DateTime Date = date == null ? DateTime.Now : DateTime.Parse(date.ToString());
             CorrectionDays correction = new CorrectionDays();
+            correction.birthDay = birthDay;
             (int,int,int) readAge = (0, 0, 0);
             readAge = CalculateDate(birthDay, Date.AddDays(1));
             // The birth day counts as day 1. A date before birthDay gives zero or a negative
@@ -175,10 +176,11 @@ namespace QuaviNia.XTime.Common.Helper
         {
             
             CorrectionDays correction = new CorrectionDays();
+            correction.birthDay = birthDay;
             (int, int, int) readAge = (0, 0, 0);
-            // The under-two check measures from birthDay plus birthedDays to now. OriginalDays is
-            // birthedDays itself.
-            readAge = CalculateDate(birthDay.AddDays(birthedDays), DateTime.Now.AddDays(1));
+            // The under-two check measures the age on day birthedDays, counting the birth day as
+            // day 1. OriginalDays is birthedDays itself.
+            readAge = CalculateDate(birthDay, birthDay.AddDays(birthedDays));
             correction.OriginalDays = birthedDays ;
             correction.CorrectedDays = correction.OriginalDays;
             if (birthWeeks < 37 && readAge.Item1 < 2)
@@ -319,9 +321,7 @@ namespace QuaviNia.XTime.Common.Helper
 
         public static long GetTimeStampByTotalSeconds()
         {
-            // This subtracts the epoch from local time, while the millisecond version uses UtcNow.
-            // The two therefore differ by the machine's UTC offset.
-            return Convert.ToInt64(((DateTime.Now - new DateTime(1970, 1, 1, 0, 0, 0, 0)).TotalSeconds));
+            return Convert.ToInt64(((DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, 0)).TotalSeconds));
         }
 
         /// <summary>
