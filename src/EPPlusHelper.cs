@@ -251,12 +251,17 @@ namespace QuaviNia.XTime.Common.Helper
             IWorkbook workbook = null;
             try
             {
-                // An unreadable stream leaves workbook null and returns null without setting Type,
-                // so the caller sees Type 0 and no Type-based alert is set.
+                // An unreadable stream leaves workbook null and returns null with Type 3 for an
+                // encrypted file and Type 4 for anything else that is not a workbook.
                 workbook = WorkbookFactory.Create(stream);   //生成workbook
+            }
+            catch (NPOI.EncryptedDocumentException)
+            {
+                model.Type = 3;
             }
             catch (Exception)
             {
+                model.Type = 4;
             }
             if (workbook == null)
                 return null;
@@ -518,6 +523,7 @@ namespace QuaviNia.XTime.Common.Helper
             }
             catch (Exception)
             {
+                model.Type = 6;
             }
             #endregion
 
