@@ -11,6 +11,7 @@ using System.Dynamic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using QuaviNia.XTime.Helper;
 
 namespace QuaviNia.XTime.Common.Helper
@@ -174,8 +175,11 @@ namespace QuaviNia.XTime.Common.Helper
                                      p_dickeys: p_dickeys,
                                      isAllowLike: isAllowLike);
                     break;
+                // A CSV becomes a one-sheet workbook and then takes the Excel path.
                 case ".csv":
-                    break;
+                    stream = CsvToExcel(stream);
+                    p_sheetname = "";
+                    goto case ".xlsx";
                 default:
                     model.Msg += "    文件格式有误";
                     model.Type = 5;
@@ -238,6 +242,27 @@ namespace QuaviNia.XTime.Common.Helper
 
             }             
             return dt;
+        }
+        /// <summary>
+        /// csv流转换为只有一个sheet的Excel流，每行按逗号拆分，每个单元格为字符串
+        /// </summary>
+        /// <param name="stream">csv文件流，UTF-8编码</param>
+        /// <returns></returns>
+        static Stream CsvToExcel(Stream stream)
+        {
+            IWorkbook workbook = new XSSFWorkbook();
+            ISheet sheet = workbook.CreateSheet();
+            string[] lines = new StreamReader(stream, Encoding.UTF8).ReadToEnd().Split('\n');
+            for (int i = 0; i < lines.Length; i++)
+            {
+                IRow row = sheet.CreateRow(i);
+                string[] cells = lines[i].TrimEnd('\r').Split(',');
+                for (int j = 0; j < cells.Length; j++)
+                    row.CreateCell(j).SetCellValue(cells[j]);
+            }
+            MemoryStream ms = new MemoryStream();
+            workbook.Write(ms);
+            return new MemoryStream(ms.ToArray());
         }
         /// <summary>
         /// 解析Excel中的数据

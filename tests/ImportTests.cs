@@ -90,6 +90,19 @@ namespace QuaviNia.XTime.Common.Tests
         }
 
         [Fact]
+        public void CsvUploadTakesTheExcelPath()
+        {
+            var csv = "\uFEFF导入名单\r\n保单号,姓名\r\nP001,张三\r\n\r\nP002,李四\r\n";
+            var dt = EPPlusHelper.ImportImp(Upload(new MemoryStream(Encoding.UTF8.GetBytes(csv)), "list.csv"), out ImportModel model, "名单", p_dickeys: Keys);
+            Assert.Equal(new[] { new[] { "P001", "张三" }, new[] { "P002", "李四" } }, Rows(dt));
+
+            var keys = new Dictionary<string, string> { { "电话", "" } };
+            var missingKey = EPPlusHelper.ImportImp(Upload(new MemoryStream(Encoding.UTF8.GetBytes(csv)), "list.csv"), out model, "", p_dickeys: keys);
+            Assert.Null(missingKey);
+            Assert.Equal(2, model.Type);
+        }
+
+        [Fact]
         public void StreamToFileSavesTheUploadAndRewinds()
         {
             var stream = new MemoryStream(new byte[] { 1, 2, 3 });
