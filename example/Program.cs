@@ -25,7 +25,7 @@ namespace Example
             foreach (DataRow row in dt.Rows)
                 Console.WriteLine("保单号: " + row["保单号"]);
 
-            // A baby born at 32 weeks 3 days, 100 days before today.
+            // A baby born at 32 weeks 3 days, on its 100th day today.
             var days = DateTimeHelper.GetBabysBirthDays(DateTime.Today.AddDays(-99), 32, 3);
             Console.WriteLine("出生天数: " + days.OriginalDays + ", 矫正天数: " + days.CorrectedDays);
         }
