@@ -298,11 +298,11 @@ namespace QuaviNia.XTime.Common.Helper
             }
 
             //获取本周第一天
-            var theBaseDate = startDate.AddDays(-(int)startDate.DayOfWeek + 1);
-            // The start moves to the Monday of its week, so a Sunday start moves forward a day.
-            // The end moves back to the Sunday on or before it. The day gap divided by 7, plus 1,
-            // counts the weeks.
-            var theEndDate = endDate.AddDays(-(int)endDate.DayOfWeek);
+            var theBaseDate = startDate.Date.AddDays(-(((int)startDate.DayOfWeek + 6) % 7));
+            // Weeks run Monday to Sunday. The start and the end both move back to the Monday of
+            // their week, so a Sunday belongs to the week before it. The day gap divided by 7,
+            // plus 1, counts the weeks.
+            var theEndDate = endDate.Date.AddDays(-(((int)endDate.DayOfWeek + 6) % 7));
             var ts = theEndDate - theBaseDate;
             var t1 = ts.Days;
             var week = t1 / 7 + 1;

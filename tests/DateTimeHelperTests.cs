@@ -82,6 +82,9 @@ namespace QuaviNia.XTime.Common.Tests
             Assert.Equal(new DateTime(2024, 1, 3), DateTimeHelper.GetWeekDateTime(20240106, DayOfWeek.Wednesday));
             Assert.Equal(2, DateTimeHelper.GetDateWeeks(new DateTime(2024, 1, 1), new DateTime(2024, 1, 14)));
             Assert.Equal(-1, DateTimeHelper.GetDateWeeks(new DateTime(2024, 1, 14), new DateTime(2024, 1, 1)));
+            // Weeks run Monday to Sunday: a Wednesday in the next week and a Sunday start both span two.
+            Assert.Equal(2, DateTimeHelper.GetDateWeeks(new DateTime(2024, 1, 1, 12, 0, 0), new DateTime(2024, 1, 10, 8, 0, 0)));
+            Assert.Equal(2, DateTimeHelper.GetDateWeeks(new DateTime(2024, 1, 7), new DateTime(2024, 1, 8)));
         }
 
         [Fact]
