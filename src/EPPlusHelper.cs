@@ -40,7 +40,7 @@ namespace QuaviNia.XTime.Common.Helper
             //获取excel的路径
             FileInfo excelInfo = new FileInfo(fullFielPath);
             //获取excel中的workbook工作簿
-            ExcelPackage package = new ExcelPackage(excelInfo);
+            using ExcelPackage package = new ExcelPackage(excelInfo);
             ExcelWorksheet worksheet = null;
             if (string.IsNullOrEmpty(sheetName))
             {
@@ -66,7 +66,7 @@ namespace QuaviNia.XTime.Common.Helper
             //获取excel的路径
             FileInfo excelInfo = new FileInfo(fullFielPath);
             //获取excel中的workbook工作簿
-            ExcelPackage package = new ExcelPackage(excelInfo);
+            using ExcelPackage package = new ExcelPackage(excelInfo);
             ExcelWorksheet worksheet = null;
             worksheet = package.Workbook.Worksheets[sheetIndex];
             if (worksheet == null)
@@ -142,7 +142,7 @@ namespace QuaviNia.XTime.Common.Helper
                 }
                 else
                 {
-                    var stream = file.OpenReadStream();
+                    using var stream = file.OpenReadStream();
                     dt = ImportImp(stream, type, out model, p_sheetname, p_maxrowcount, p_maxcellcount, p_dickeys, isAllowLike,isMoBan);
                     return dt;
                 }
@@ -321,10 +321,9 @@ namespace QuaviNia.XTime.Common.Helper
                 int j;
                 for (; i < sheet.PhysicalNumberOfRows; i++)
                 {
-                    // The row cap passed in is replaced here by the sheet's physical row count, so
-                    // the limit checked in the data loop is that count, not p_maxrowcount. The
-                    // sheet guard above ensures this line runs at least once.
-                    p_maxrowcount = sheet.PhysicalNumberOfRows;  //最大容量，即多少行数据
+                    // The row cap passed in is lowered to the sheet's physical row count when that
+                    // is smaller. The sheet guard above ensures this line runs at least once.
+                    p_maxrowcount = Math.Min(p_maxrowcount, sheet.PhysicalNumberOfRows);  //最大容量，即多少行数据
                     if (sheet.GetRow(i) == null)
                     {
                         continue;
@@ -403,7 +402,7 @@ namespace QuaviNia.XTime.Common.Helper
                                 dickeyscopy.Add(item.Key, item.Value);
                         }
                     }
-                    for (int k = 0; k < sheet.GetRow(headerrow).PhysicalNumberOfCells; k++)
+                    for (int k = 0; k < sheet.GetRow(headerrow).LastCellNum; k++)
                     {
                         if (sheet.GetRow(headerrow).GetCell(k) == null)
                         {
@@ -608,8 +607,8 @@ namespace QuaviNia.XTime.Common.Helper
                         break;
                     case CellType.String: // 字符串 
                         string StringValue = cell.StringCellValue;
-                        // ".00" is removed wherever it occurs, so "12.00" becomes "12".
-                        cellValue = StringValue.ToString().Replace(".00", "");
+                        // A trailing ".00" is removed, so "12.00" becomes "12".
+                        cellValue = StringValue.EndsWith(".00") ? StringValue.Substring(0, StringValue.Length - 3) : StringValue;
                         break;
                     // Formulas are not evaluated here. The cached result stored in the file is
                     // read, and its type picks the branch. A cached result of type Formula sets
@@ -652,7 +651,7 @@ namespace QuaviNia.XTime.Common.Helper
                                 break;
                             case CellType.String: // 字符串                                    
                                 string dstring = cell.StringCellValue;
-                                cellValue = dstring.ToString().Replace(".00", "");
+                                cellValue = dstring.EndsWith(".00") ? dstring.Substring(0, dstring.Length - 3) : dstring;
                                 break;
                             case CellType.Formula: // 公式                                    
                                 break;
@@ -694,9 +693,11 @@ namespace QuaviNia.XTime.Common.Helper
 
             // 把 Stream 转换成 byte[]  
             byte[] bytes = new byte[stream.Length];
-            // The buffer is sized from Length, so the stream must support Length. The position is
-            // rewound afterwards so the caller can read the stream again.
-            stream.Read(bytes, 0, bytes.Length);
+            // The buffer is sized from Length, so the stream must support Length. The whole
+            // stream is read from the start, and the position is rewound afterwards so the caller
+            // can read the stream again.
+            stream.Seek(0, SeekOrigin.Begin);
+            stream.ReadExactly(bytes, 0, bytes.Length);
 
             // 设置当前流的位置为流的开始  
             stream.Seek(0, SeekOrigin.Begin);

@@ -23,7 +23,8 @@ namespace QuaviNia.XTime.Common.Tests
             {
                 IRow row = sheet.CreateRow(i);
                 for (int j = 0; j < rows[i].Length; j++)
-                    row.CreateCell(j).SetCellValue(rows[i][j]);
+                    if (rows[i][j] != null)
+                        row.CreateCell(j).SetCellValue(rows[i][j]);
             }
             var ms = new MemoryStream();
             workbook.Write(ms);
@@ -59,7 +60,8 @@ namespace QuaviNia.XTime.Common.Tests
         [Fact]
         public void XlsStreamIsRead()
         {
-            var stream = Workbook(new HSSFWorkbook(), new[] { "保单号", "姓名" }, new[] { "P001", "张三" });
+            // The header row has no cell between its two columns.
+            var stream = Workbook(new HSSFWorkbook(), new[] { "保单号", null, "姓名" }, new[] { "P001", null, "张三" });
             var dt = EPPlusHelper.ImportImp(stream, ".xls", out ImportModel model, "名单", p_dickeys: Keys);
 
             Assert.Equal(new[] { new[] { "P001", "张三" } }, Rows(dt));
