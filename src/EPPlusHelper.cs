@@ -815,11 +815,12 @@ namespace QuaviNia.XTime.Common.Helper
                                 var val = property.GetValue(dtSource[k]);
                                 Type type = property.PropertyType;
                                 // Nullable types are unwrapped so int? and DateTime? get the same
-                                // formats. A null value then goes through Convert, which gives 0
-                                // for numbers and DateTime.MinValue for dates.
+                                // formats. A null value leaves the cell blank.
                                 type = type.Name == "Nullable`1" ? Nullable.GetUnderlyingType(type) : type;
 
-                                if (type == typeof(DateTime))
+                                if (val == null)
+                                    range.Value = "";
+                                else if (type == typeof(DateTime))
                                 {
                                     range.Style.Numberformat.Format = "yyyy-MM-dd hh:mm";
                                     range.Value = Convert.ToDateTime(val);
@@ -903,6 +904,7 @@ namespace QuaviNia.XTime.Common.Helper
                     startrow += item.ColSpan;
                 }
 
+                startrow = 1;
                 for (var j = 0; j < olumncount2; j++)
                 {
                     var item = columns2.HeaderExportColumnList[0][j];
@@ -944,7 +946,9 @@ namespace QuaviNia.XTime.Common.Helper
                                 var val = property.GetValue(dtSource1[k]);
                                 Type type = property.PropertyType;
                                 type = type.Name == "Nullable`1" ? Nullable.GetUnderlyingType(type) : type;
-                                if (type == typeof(DateTime))
+                                if (val == null)
+                                    range.Value = "";
+                                else if (type == typeof(DateTime))
                                 {
                                     range.Style.Numberformat.Format = "yyyy-MM-dd hh:mm";
                                     range.Value = Convert.ToDateTime(val);
@@ -987,7 +991,9 @@ namespace QuaviNia.XTime.Common.Helper
                                 Type type = property.PropertyType;
                                 type = type.Name == "Nullable`1" ? Nullable.GetUnderlyingType(type) : type;
 
-                                if (type == typeof(DateTime))
+                                if (val == null)
+                                    range.Value = "";
+                                else if (type == typeof(DateTime))
                                 {
                                     range.Style.Numberformat.Format = "yyyy-MM-dd hh:mm";
                                     range.Value = Convert.ToDateTime(val);

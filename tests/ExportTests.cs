@@ -15,14 +15,14 @@ namespace QuaviNia.XTime.Common.Tests
             public string No { get; set; }
             public string Name { get; set; }
             public DateTime Start { get; set; }
-            public int Count { get; set; }
+            public int? Count { get; set; }
             public decimal Amount { get; set; }
         }
 
         static readonly List<Policy> Policies = new List<Policy>
         {
             new Policy { No = "P001", Name = "张三", Start = new DateTime(2024, 1, 2, 3, 4, 0), Count = 2, Amount = 1234.5m },
-            new Policy { No = "P002", Name = "李四", Start = new DateTime(2024, 2, 3), Count = 3, Amount = 10m },
+            new Policy { No = "P002", Name = "李四", Start = new DateTime(2024, 2, 3), Amount = 10m },
         };
 
         static ExportColumn Column(string field, string title, int colSpan = 0, int rowSpan = 0, int? precision = null)
@@ -70,13 +70,14 @@ namespace QuaviNia.XTime.Common.Tests
             Assert.Equal(1234.5, ws.Cells[5, 5].Value);
             Assert.Equal("#,##0.00", ws.Cells[5, 5].Style.Numberformat.Format);
             Assert.Equal("李四", ws.Cells[6, 2].Value);
+            Assert.Equal("", ws.Cells[6, 4].Text);
         }
 
         [Fact]
         public void ExportV2PutsTheSecondTableBelowTheFirst()
         {
             var second = new List<Policy> { new Policy { No = "P009", Count = 9 } };
-            var ws = Sheet(EPPlusHelper.ExportV2(Policies, second, Columns(Column("No", "保单号"), Column("Name", "姓名")), Columns(Column("No", "续保单号"), Column("Count", "件数")), "双表"));
+            var ws = Sheet(EPPlusHelper.ExportV2(Policies, second, Columns(Column("No", "保单号", colSpan: 1), Column("Name", "姓名")), Columns(Column("No", "续保单号"), Column("Count", "件数")), "双表"));
 
             Assert.Equal("保单号", ws.Cells[1, 1].Value);
             Assert.Equal("李四", ws.Cells[3, 2].Value);
