@@ -77,11 +77,10 @@ namespace QuaviNia.XTime.Common.Helper
         /// <returns></returns>
         public static (int, int, int) GetBabysAge(DateTime birthDay)
         {
-            (int, int, int) readAge = (0, 0, 0);
             // The extra day counts the birth day as day one, so a baby born today gets (0,0,1)
             // rather than (0,0,0).
-            readAge = CalculateDate(birthDay, DateTime.Now.AddDays(1));
-            return readAge;
+            var realAge = CalculateDate(birthDay, DateTime.Now.AddDays(1));
+            return realAge;
         }
 
         public static int GetBabysWeek(DateTime birthDay)
@@ -107,31 +106,30 @@ namespace QuaviNia.XTime.Common.Helper
         /// <returns></returns>
         public static (int, int, int) GetBabysAge(DateTime birthDay,int birthWeeks,int birthWeekDays)
         {
-            (int, int, int) readAge = (0, 0, 0);
-            readAge = CalculateDate(birthDay, DateTime.Now.AddDays(1));
+            var realAge = CalculateDate(birthDay, DateTime.Now.AddDays(1));
             // Correction applies only to births before 37 weeks and to ages under 2 years.
             // Otherwise the calendar age is returned unchanged.
-            if (birthWeeks < 37 && readAge.Item1 < 2)
+            if (birthWeeks < 37 && realAge.Item1 < 2)
             {
                 //计算出实际出生天数 减少出生前的天数
                 var dif = DateTime.Now.Subtract(birthDay).Days;//计算距离出生多少天了
-                int fix = birthWeeks * 7 + birthWeekDays;
-                // 259 is 37 weeks times 7 days, the same 37-week limit as the test above. num is
-                // how many days the birth came before that point. Example: born at 32 weeks 3 days
-                // gives fix 227 and num 32.
-                int num = 259 - fix;//计算转睛天数
-                var epoch = dif - num;
-                if (epoch > 0)
+                int gestationDays = birthWeeks * 7 + birthWeekDays;
+                // 259 is 37 weeks times 7 days, the same 37-week limit as the test above.
+                // pretermDays is how many days the birth came before that point. Example: born at
+                // 32 weeks 3 days gives gestationDays 227 and pretermDays 32.
+                int pretermDays = 259 - gestationDays;//计算矫正天数
+                var correctedDays = dif - pretermDays;
+                if (correctedDays > 0)
                 {
-                    // The corrected age uses 365-day years and 30-day months. Example: epoch 400
-                    // gives 1 year, 1 month and 5 days. If epoch is not positive, the uncorrected
-                    // calendar age is returned.
-                    readAge.Item1 = epoch / 365;
-                    readAge.Item2 = (epoch % 365) / 30;
-                    readAge.Item3 = (epoch % 365) % 30;
+                    // The corrected age uses 365-day years and 30-day months. Example:
+                    // correctedDays 400 gives 1 year, 1 month and 5 days. If correctedDays is not
+                    // positive, the uncorrected calendar age is returned.
+                    realAge.Item1 = correctedDays / 365;
+                    realAge.Item2 = (correctedDays % 365) / 30;
+                    realAge.Item3 = (correctedDays % 365) % 30;
                 }
             }
-            return readAge;
+            return realAge;
         }
 
         /// <summary>
@@ -147,16 +145,15 @@ namespace QuaviNia.XTime.Common.Helper
             DateTime Date = date == null ? DateTime.Now : DateTime.Parse(date.ToString());
             CorrectionDays correction = new CorrectionDays();
             correction.birthDay = birthDay;
-            (int,int,int) readAge = (0, 0, 0);
-            readAge = CalculateDate(birthDay, Date.AddDays(1));
+            var realAge = CalculateDate(birthDay, Date.AddDays(1));
             // The birth day counts as day 1. A date before birthDay gives zero or a negative
             // value.
             correction.OriginalDays = Date.Subtract(birthDay).Days+1;
             correction.CorrectedDays = correction.OriginalDays;
-            if (birthWeeks < 37 && readAge.Item1 < 2)
+            if (birthWeeks < 37 && realAge.Item1 < 2)
             {
-                int fix = 259 - birthWeeks * 7 - birthWeekDays;
-                correction.CorrectedDays = correction.CorrectedDays - fix;
+                int pretermDays = 259 - birthWeeks * 7 - birthWeekDays;
+                correction.CorrectedDays = correction.CorrectedDays - pretermDays;
                 // Corrected days never drop below 1.
                 correction.CorrectedDays = correction.CorrectedDays<1?1: correction.CorrectedDays;
             }
@@ -177,16 +174,15 @@ namespace QuaviNia.XTime.Common.Helper
             
             CorrectionDays correction = new CorrectionDays();
             correction.birthDay = birthDay;
-            (int, int, int) readAge = (0, 0, 0);
             // The under-two check measures the age on day birthedDays, counting the birth day as
             // day 1. OriginalDays is birthedDays itself.
-            readAge = CalculateDate(birthDay, birthDay.AddDays(birthedDays));
+            var realAge = CalculateDate(birthDay, birthDay.AddDays(birthedDays));
             correction.OriginalDays = birthedDays ;
             correction.CorrectedDays = correction.OriginalDays;
-            if (birthWeeks < 37 && readAge.Item1 < 2)
+            if (birthWeeks < 37 && realAge.Item1 < 2)
             {
-                int fix = 259 - birthWeeks * 7 - birthWeekDays;
-                correction.CorrectedDays = correction.CorrectedDays - fix;
+                int pretermDays = 259 - birthWeeks * 7 - birthWeekDays;
+                correction.CorrectedDays = correction.CorrectedDays - pretermDays;
                 correction.CorrectedDays = correction.CorrectedDays < 1 ? 1 : correction.CorrectedDays;
             }
 
@@ -244,9 +240,9 @@ namespace QuaviNia.XTime.Common.Helper
 
             int r = dayDiff % 7;
 
-            var monthsNum = (dayDiff - r) / 7;
+            var weeksNum = (dayDiff - r) / 7;
 
-            return monthsNum;
+            return weeksNum;
         }
 
         #endregion 计算日期之间的天数
