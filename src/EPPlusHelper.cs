@@ -312,7 +312,7 @@ namespace QuaviNia.XTime.Common.Helper
             try
             {
                 int headerrow = -1;
-                bool b = false;
+                bool isHeaderFound = false;
                 bool b2 = false;
                 int colindex_zh = 0;
                 Dictionary<string, int> dic = new Dictionary<string, int>();
@@ -363,7 +363,6 @@ namespace QuaviNia.XTime.Common.Helper
                     { break; }
                 }
                 int hrs = 0;
-                Dictionary<string, string> dick_2 = null;
                 // Up to five candidate rows are tried, starting at the row where the policy-number
                 // label was found and moving down one row per retry. A row is accepted when it
                 // holds every key of p_dickeys, or any non-blank header when no keys are given.
@@ -447,15 +446,15 @@ namespace QuaviNia.XTime.Common.Helper
                             }
                             else
                             {
-                                b = true;
+                                isHeaderFound = true;
                             }
                         }
                     }
                     if (dickeyscopy != null && dickeyscopy.Count <= 0)
-                        b = true;
+                        isHeaderFound = true;
 
                     //抛出异常判断
-                    if (!b)
+                    if (!isHeaderFound)
                     {
                         if (headerrow == sheet.LastRowNum)
                         {
@@ -480,9 +479,9 @@ namespace QuaviNia.XTime.Common.Helper
                         break;//正常运行 结束循环
                     }
                 }
-                // b is still false when five rows were tried or the end of the sheet was reached
-                // without a match. The caller then gets null and Type 2.
-                if (!b)
+                // isHeaderFound is still false when five rows were tried or the end of the sheet
+                // was reached without a match. The caller then gets null and Type 2.
+                if (!isHeaderFound)
                 {
                     model.Msg += "    遍历前5行未发现关键词";
                     model.Type = 2;
@@ -509,7 +508,6 @@ namespace QuaviNia.XTime.Common.Helper
                     {
                         continue;
                     }
-                    int j2 = xrow.LastCellNum;
                     // Rows are counted after blank rows are skipped, so the cap limits kept rows,
                     // not scanned rows.
                     if (dt.Rows.Count >= p_maxrowcount)
@@ -564,8 +562,8 @@ namespace QuaviNia.XTime.Common.Helper
             try
             {
                 cellValue = null;
-                CellType execlType = cell.CellType;  //判断数据格式
-                switch (execlType)
+                CellType excelType = cell.CellType;  //判断数据格式
+                switch (excelType)
                 {
                     case CellType.Unknown:
                     case CellType.Blank:
@@ -606,9 +604,9 @@ namespace QuaviNia.XTime.Common.Helper
                         }
                         break;
                     case CellType.String: // 字符串 
-                        string StringValue = cell.StringCellValue;
+                        string stringValue = cell.StringCellValue;
                         // A trailing ".00" is removed, so "12.00" becomes "12".
-                        cellValue = StringValue.EndsWith(".00") ? StringValue.Substring(0, StringValue.Length - 3) : StringValue;
+                        cellValue = stringValue.EndsWith(".00") ? stringValue.Substring(0, stringValue.Length - 3) : stringValue;
                         break;
                     // Formulas are not evaluated here. The cached result stored in the file is
                     // read, and its type picks the branch. A cached result of type Formula sets
@@ -733,7 +731,7 @@ namespace QuaviNia.XTime.Common.Helper
             {
                 ExcelWorksheet ws = pck.Workbook.Worksheets.Add(title);
 
-                var olumncount = columns.ExportColumnList.Count;
+                var columncount = columns.ExportColumnList.Count;
                 var rowcount = 0;
                 if (showTitle)
                 {
@@ -742,7 +740,7 @@ namespace QuaviNia.XTime.Common.Helper
                     // When shown, row 1 holds the title and row 2 the export time, both merged
                     // across all export columns. Header rows follow; without a title they start at
                     // row 1.
-                    ws.Cells[rowcount, 1, 1, olumncount].Merge = true;
+                    ws.Cells[rowcount, 1, 1, columncount].Merge = true;
                     ws.Cells[rowcount, 1].Value = title;
                     // The named style is created once per package. Each call builds a new package,
                     // so the name does not clash.
@@ -753,7 +751,7 @@ namespace QuaviNia.XTime.Common.Helper
                     ws.Cells[rowcount, 1].StyleName = "headerStyle";
                     //第二行 导出时间
                     rowcount++;
-                    ws.Cells[rowcount, 1, 2, olumncount].Merge = true;
+                    ws.Cells[rowcount, 1, 2, columncount].Merge = true;
                     ws.Cells[rowcount, 1].Value = "导出时间：" + DateTime.Now.ToString("yyyy-MM-dd HH:mm");
                     ws.Cells[rowcount, 1].Style.HorizontalAlignment = OfficeOpenXml.Style.ExcelHorizontalAlignment.Right;
                 }
@@ -762,7 +760,7 @@ namespace QuaviNia.XTime.Common.Helper
                 {
                     // Each HeaderExportColumnList entry becomes one header row.
                     rowcount++;
-                    ws.Cells[rowcount, 1, rowcount, olumncount].Style.Font.Bold = true;
+                    ws.Cells[rowcount, 1, rowcount, columncount].Style.Font.Bold = true;
                     var currentcolumncount = 1;
                     for (var j = 0; j < columns.HeaderExportColumnList[i].Count; j++)
                     {
@@ -801,7 +799,7 @@ namespace QuaviNia.XTime.Common.Helper
                 for (int k = 0; k < dtSource.Count(); k++)
                 {
                     rowcount++;
-                    for (int x = 0; x < olumncount; x++)
+                    for (int x = 0; x < columncount; x++)
                     {
                         var item = columns.ExportColumnList[x];
                         ExcelRange range = ws.Cells[rowcount, x + 1];
@@ -877,47 +875,47 @@ namespace QuaviNia.XTime.Common.Helper
             using (ExcelPackage pck = new ExcelPackage())
             {
                 ExcelWorksheet ws = pck.Workbook.Worksheets.Add(title);
-                var olumncount = columns1.ExportColumnList.Count;
-                var olumncount2 = columns2.ExportColumnList.Count;
+                var columncount = columns1.ExportColumnList.Count;
+                var columncount2 = columns2.ExportColumnList.Count;
 
                 // Layout: table 1's header is on row 1 and its data starts at row 2. Table 2's
                 // header is on row Count1+2 and its data starts on the row after. There is no
                 // title row and no frozen pane.
-                ws.Cells[1, 1, 1, olumncount].Style.Font.Bold = true;
-                ws.Cells[dtSource1.Count() + 2, 1, dtSource1.Count() + 2, olumncount2].Style.Font.Bold = true;
-                var startrow = 1;
-                for (var j = 0; j < olumncount; j++)
+                ws.Cells[1, 1, 1, columncount].Style.Font.Bold = true;
+                ws.Cells[dtSource1.Count() + 2, 1, dtSource1.Count() + 2, columncount2].Style.Font.Bold = true;
+                var currentcolumncount = 1;
+                for (var j = 0; j < columncount; j++)
                 {
                     // Only the first header row of each collection is used, indexed up to the
                     // export column count, so HeaderExportColumnList[0] must hold at least that
                     // many entries.
                     var item = columns1.HeaderExportColumnList[0][j];
-                    int colm = FindSpaceCol(ws, 1, startrow);
+                    int colm = FindSpaceCol(ws, 1, currentcolumncount);
                     if (j == 0)
-                        startrow = colm;
+                        currentcolumncount = colm;
                     int end = colm + item.ColSpan;
                     ExcelRange range = ws.Cells[1, colm, item.RowSpan + 1, end];
                     range.Merge = true;
                     range.Style.VerticalAlignment = ExcelVerticalAlignment.Center;
                     range.Style.HorizontalAlignment = ExcelHorizontalAlignment.Center;
                     ws.Cells[1, colm].Value = item.Title;
-                    startrow += item.ColSpan;
+                    currentcolumncount += item.ColSpan;
                 }
 
-                startrow = 1;
-                for (var j = 0; j < olumncount2; j++)
+                currentcolumncount = 1;
+                for (var j = 0; j < columncount2; j++)
                 {
                     var item = columns2.HeaderExportColumnList[0][j];
-                    int colm = FindSpaceCol(ws, dtSource1.Count() + 2, startrow);
+                    int colm = FindSpaceCol(ws, dtSource1.Count() + 2, currentcolumncount);
                     if (j == 0)
-                        startrow = colm;
+                        currentcolumncount = colm;
                     int end = colm + item.ColSpan;
                     ExcelRange range = ws.Cells[dtSource1.Count() + 2, colm, item.RowSpan + dtSource1.Count() + 2, end];
                     range.Merge = true;
                     range.Style.VerticalAlignment = ExcelVerticalAlignment.Center;
                     range.Style.HorizontalAlignment = ExcelHorizontalAlignment.Center;
                     ws.Cells[dtSource1.Count() + 2, colm].Value = item.Title;
-                    startrow += item.ColSpan;
+                    currentcolumncount += item.ColSpan;
                 }
 
                 var fields = typeof(T);
@@ -933,7 +931,7 @@ namespace QuaviNia.XTime.Common.Helper
                 //内容  
                 for (int k = 0; k < dtSource1.Count(); k++)
                 {
-                    for (int x = 0; x < olumncount; x++)
+                    for (int x = 0; x < columncount; x++)
                     {
                         var item = columns1.ExportColumnList[x];
                         // Data rows start at row 2 whatever the header RowSpan.
@@ -978,7 +976,7 @@ namespace QuaviNia.XTime.Common.Helper
                 for (int k = 0; k < dtSource2.Count(); k++)
                 {
                     rowint++;
-                    for (int x = 0; x < olumncount2; x++)
+                    for (int x = 0; x < columncount2; x++)
                     {
                         var item = columns2.ExportColumnList[x];
                         ExcelRange range = ws.Cells[rowint, x + 1];
@@ -1063,13 +1061,13 @@ namespace QuaviNia.XTime.Common.Helper
             {
                 ExcelWorksheet ws = pck.Workbook.Worksheets.Add(title);
 
-                var olumncount = columns.ExportColumnList.Count;
+                var columncount = columns.ExportColumnList.Count;
                 var rowcount = 0;
                 if (showTitle)
                 {
                     //第一行 标题
                     rowcount++;
-                    ws.Cells[rowcount, 1, 1, olumncount].Merge = true;
+                    ws.Cells[rowcount, 1, 1, columncount].Merge = true;
                     ws.Cells[rowcount, 1].Value = title;
                     var style = ws.Workbook.Styles.CreateNamedStyle("headerStyle");
                     style.Style.HorizontalAlignment = OfficeOpenXml.Style.ExcelHorizontalAlignment.Center;
@@ -1078,7 +1076,7 @@ namespace QuaviNia.XTime.Common.Helper
                     ws.Cells[rowcount, 1].StyleName = "headerStyle";
                     //第二行 导出时间
                     rowcount++;
-                    ws.Cells[rowcount, 1, 2, olumncount].Merge = true;
+                    ws.Cells[rowcount, 1, 2, columncount].Merge = true;
                     ws.Cells[rowcount, 1].Value = "导出时间：" + DateTime.Now.ToString("yyyy-MM-dd HH:mm");
                     ws.Cells[rowcount, 1].Style.HorizontalAlignment = OfficeOpenXml.Style.ExcelHorizontalAlignment.Right;
                 }
@@ -1086,7 +1084,7 @@ namespace QuaviNia.XTime.Common.Helper
                 for (var i = 0; i < columns.HeaderExportColumnList.Count; i++)
                 {
                     rowcount++;
-                    ws.Cells[rowcount, 1, rowcount, olumncount].Style.Font.Bold = true;
+                    ws.Cells[rowcount, 1, rowcount, columncount].Style.Font.Bold = true;
                     var currentcolumncount = 1;
                     for (var j = 0; j < columns.HeaderExportColumnList[i].Count; j++)
                     {
@@ -1119,7 +1117,7 @@ namespace QuaviNia.XTime.Common.Helper
                     // cell empty.
                     var rowData = Newtonsoft.Json.JsonConvert.SerializeObject(dyobj).DeserializeStringToDictionary<string, object>();
 
-                    for (int x = 0; x < olumncount; x++)
+                    for (int x = 0; x < columncount; x++)
                     {
                         var item = columns.ExportColumnList[x];
                         ExcelRange range = ws.Cells[rowcount, x + 1];
